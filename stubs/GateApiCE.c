@@ -4,14 +4,14 @@
  * handle is the object's own handle. */
 #include <pthread.h>
 #include <stdlib.h>
-#include <string.h>
 #include <uchar.h>
 
 char16_t *SysAllocString(const char16_t *str);
+int SysFreeString(char16_t *bstr);
 
 struct item
 {
-	char16_t *text;
+	char16_t *text; /* a BSTR, handed to the reader as it is */
 	struct item *next;
 };
 
@@ -28,19 +28,6 @@ static pthread_cond_t m_queued = PTHREAD_COND_INITIALIZER;
 static struct object **m_objects = NULL;
 static int m_count = 1;
 static int m_started = 0;
-
-static char16_t *m_copy(const char16_t *str)
-{
-	size_t len = 0;
-	char16_t *dup;
-	while(str[len])
-	{
-		len++;
-	}
-	dup = malloc((len + 1) * sizeof(char16_t));
-	memcpy(dup, str, (len + 1) * sizeof(char16_t));
-	return dup;
-}
 
 static int m_same(const char16_t *a, const char16_t *b)
 {
@@ -84,11 +71,11 @@ static void m_detach(struct object *obj)
 	while((it = obj->first))
 	{
 		obj->first = it->next;
-		free(it->text);
+		SysFreeString(it->text);
 		free(it);
 	}
 	obj->last = NULL;
-	free(obj->name);
+	SysFreeString(obj->name);
 	obj->name = NULL;
 	pthread_cond_broadcast(&m_queued);
 }
@@ -163,8 +150,8 @@ void Simple_Open(int handle, const char16_t *name)
 	}
 	else if(obj)
 	{
-		free(obj->name);
-		obj->name = m_copy(name);
+		SysFreeString(obj->name);
+		obj->name = SysAllocString(name);
 	}
 	pthread_mutex_unlock(&m_lock);
 }
@@ -195,7 +182,7 @@ void Simple_Write(int handle, const char16_t *data)
 		if(other && other != obj && other->name && m_same(other->name, obj->name))
 		{
 			it = calloc(1, sizeof(struct item));
-			it->text = m_copy(data);
+			it->text = SysAllocString(data);
 			if(other->last)
 			{
 				other->last->next = it;
@@ -230,8 +217,7 @@ int Simple_Read(int handle, int timeout, char16_t **str)
 		{
 			obj->last = NULL;
 		}
-		*str = SysAllocString(it->text);
-		free(it->text);
+		*str = it->text;
 		free(it);
 		read = 1;
 	}
