@@ -107,8 +107,9 @@ namespace GateApiNET
 		{
 			if(!m_disposed)
 			{
-				// The native object is deleted on both the Dispose and finalizer paths. Managed
-				// references are cleared only when disposing.
+				// Close ends the worker's read before the native object is deleted, on both the
+				// Dispose and finalizer paths. Managed references are cleared only when disposing.
+				Close();
 				Simple_Delete(m_handle); // delete object
 				m_handle = 0;
 				if(disposing)
@@ -174,9 +175,16 @@ namespace GateApiNET
 			Simple_Open(m_handle, Name);
 			m_error.m_check_err();
 			m_is_opened = true;
-			// Every successful Open starts its own worker thread.
-			m_thread = new Thread(new ThreadStart(m_worker_thread));
-			m_thread.Start();
+			// A successful Open starts a worker thread unless one still runs; a worker that ends
+			// clears m_thread under the same lock.
+			lock(this)
+			{
+				if(m_thread == null)
+				{
+					m_thread = new Thread(new ThreadStart(m_worker_thread));
+					m_thread.Start();
+				}
+			}
 		}
 		
 		public void Close()
@@ -221,9 +229,9 @@ namespace GateApiNET
 					data = null;
 				}
 				
-				// The loop ends only when a read returns after Close has cleared the flag. Close
-				// clears it before the native close, so data from that last read is never
-				// delivered.
+				// The loop ends only when a read returns after Close has cleared the flag and no
+				// Open has set it again. Close clears it before the native close, so data from that
+				// last read is never delivered.
 				if(m_is_opened)
 				{
 					if(m_parent != null)
@@ -231,31 +239,47 @@ namespace GateApiNET
 						cbw = new CallbackWrapper(this);
 						cbw.Data = data;
 						// Invoke is synchronous, so the worker waits until the handler has run on
-						// the control's thread. A new wrapper per read keeps each value apart.
-						m_parent.Invoke(new EventHandler(cbw.ChangeToMainThread));
+						// the control's thread. A new wrapper per read keeps each value apart. A
+						// parent that is closed and disposed runs no handler: that data is dropped.
+						try
+						{
+							m_parent.Invoke(new EventHandler(cbw.ChangeToMainThread));
+						}
+						catch(InvalidOperationException) when(m_parent.IsDisposed)
+						{
+						}
 						// Thread.Sleep necessary to give main thread time to react
 						Thread.Sleep(0);
 					}
 					else
 					{
-						if(m_on_read != null)
+						OnRead on_read = m_on_read;
+						if(on_read != null)
 						{
-							m_on_read(data);
+							on_read(data);
 						}
 					}
 				}
 				else
 				{
-					running = false;
+					lock(this)
+					{
+						running = m_is_opened;
+						if(!running)
+						{
+							m_thread = null;
+						}
+					}
 				}
 			}
 		}
 		
 		internal void DoEvent(CallbackWrapper wrapper)
 		{
-			if(m_on_read != null)
+			OnRead on_read = m_on_read;
+			if(on_read != null)
 			{
-				m_on_read(wrapper.Data);
+				on_read(wrapper.Data);
 			}
 		}
 		

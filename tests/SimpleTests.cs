@@ -29,7 +29,15 @@ namespace GateApiNET.Tests
 			using(Simple reader = new Simple())
 			using(Simple writer = new Simple())
 			{
-				reader.OnRead += received.Add;
+				reader.OnRead += delegate(String Data)
+				{
+					// A slow handler: a second worker would deliver the next line first.
+					if(Data == "$GPGSV,4")
+					{
+						Thread.Sleep(200);
+					}
+					received.Add(Data);
+				};
 				reader.StartGpsGate();
 				reader.Open("worker");
 				writer.Open("worker");
@@ -43,6 +51,16 @@ namespace GateApiNET.Tests
 					Assert.Equal("$GPRMC,2", item);
 					reader.Close();
 					writer.Write("$GPGSV,3");
+					Assert.False(received.TryTake(out item, 300));
+					// Open again, twice: one worker delivers, in order, until Dispose stops it.
+					reader.Open("worker");
+					reader.Open("worker");
+					writer.Write("$GPGSV,4");
+					writer.Write("$GPGSV,5");
+					Assert.True(received.TryTake(out item, 5000));
+					Assert.Equal("$GPGSV,4", item);
+					Assert.True(received.TryTake(out item, 5000));
+					reader.Dispose();
 					Assert.False(received.TryTake(out item, 300));
 				}
 				finally
@@ -84,13 +102,24 @@ namespace GateApiNET.Tests
 					writer.Write("$GPGGA,1");
 					Assert.True(received.TryTake(out thread, 5000));
 					Assert.Equal(form_thread, thread);
+					// Data that arrives after the parent is closed is dropped, and the worker lives on.
+					form.Invoke(new MethodInvoker(form.Close));
+					ui.Join();
+					writer.Write("$GPRMC,2");
+					Assert.False(received.TryTake(out thread, 300));
+					reader.Parent = null;
+					writer.Write("$GPGSV,3");
+					Assert.True(received.TryTake(out thread, 5000));
 				}
 				finally
 				{
 					reader.Close();
 					writer.Close();
-					form.Invoke(new MethodInvoker(form.Close));
-					ui.Join();
+					if(ui.IsAlive)
+					{
+						form.Invoke(new MethodInvoker(form.Close));
+						ui.Join();
+					}
 				}
 			}
 		}
