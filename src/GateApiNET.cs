@@ -39,31 +39,31 @@ namespace GateApiNET
 
 		#region API Internal DLL functions
 
-		[DllImport("GateApiCE", EntryPoint="Simple_New")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_New")]
 		private static extern int Simple_New();
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_Delete")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Delete")]
 		private static extern void Simple_Delete(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_GetErrHandle")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_GetErrHandle")]
 		private static extern int Simple_GetErrHandle(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_StartGpsGate")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_StartGpsGate")]
 		private static extern void Simple_StartGpsGate(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_Open", CharSet=CharSet.Unicode)]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Open", CharSet=CharSet.Unicode)]
 		private static extern void Simple_Open(int handle, string Name);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_Close")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Close")]
 		private static extern void Simple_Close(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_Write", CharSet=CharSet.Unicode)]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Write", CharSet=CharSet.Unicode)]
 		private static extern void Simple_Write(int handle, string Data0);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_Read")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Read")]
 		private static extern bool Simple_Read(int handle, int Timeout, ref IntPtr str);
 		
-		[DllImport("GateApiCE", EntryPoint="Simple_DetachMode")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_DetachMode")]
 		private static extern bool Simple_DetachMode(int handle, bool v);
 
 		[DllImport("oleaut32.dll", EntryPoint="SysFreeString")]
@@ -309,16 +309,16 @@ namespace GateApiNET
 	
 		#region API Internal DLL functions
 
-		[DllImport("GateApiCE", EntryPoint="L_New")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="L_New")]
 		private static extern int L_New();
 		
-		[DllImport("GateApiCE", EntryPoint="L_Delete")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="L_Delete")]
 		private static extern void L_Delete(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="L_GetErrHandle")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="L_GetErrHandle")]
 		private static extern int L_GetErrHandle(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="L_Reg", CharSet=CharSet.Unicode)]
+		[DllImport(Misc.LIB_NAME, EntryPoint="L_Reg", CharSet=CharSet.Unicode)]
 		private static extern void L_Reg(int handle, String E, String K, int D);
 		#endregion
 
@@ -401,10 +401,10 @@ namespace GateApiNET
 	{
 		private int m_error_handle = 0;
 		
-		[DllImport("GateApiCE", EntryPoint="Error_ErrNum")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Error_ErrNum")]
 		private static extern short Error_ErrNum(int handle);
 		
-		[DllImport("GateApiCE", EntryPoint="Error_ErrDesc")]
+		[DllImport(Misc.LIB_NAME, EntryPoint="Error_ErrDesc")]
 		private static extern void Error_ErrDesc(int handle, ref IntPtr msg);
 		
 		[DllImport("oleaut32.dll", EntryPoint="SysFreeString")]
