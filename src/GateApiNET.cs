@@ -58,7 +58,7 @@ namespace GateApiNET
 		private static extern void Simple_Close(int handle);
 		
 		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Write", CharSet=CharSet.Unicode)]
-		private static extern void Simple_Write(int handle, string Data0);
+		private static extern void Simple_Write(int handle, string Data);
 		
 		[DllImport(Misc.LIB_NAME, EntryPoint="Simple_Read")]
 		private static extern bool Simple_Read(int handle, int Timeout, ref IntPtr str);
@@ -207,7 +207,7 @@ namespace GateApiNET
 		{
 			bool running = true;
 			IntPtr str = IntPtr.Zero;
-			bool flag = false;
+			bool read_ok = false;
 			String data = null;
 			CallbackWrapper cbw = null;
 			
@@ -216,8 +216,8 @@ namespace GateApiNET
 				str = new IntPtr(0);
 				// A timeout of -1 is passed, so this read may block. Data is null whenever the
 				// read fails or yields no string.
-				flag = Simple_Read(m_handle, -1, ref str);
-				if(flag && str != IntPtr.Zero)
+				read_ok = Simple_Read(m_handle, -1, ref str);
+				if(read_ok && str != IntPtr.Zero)
 				{
 					// The text is copied into a managed string before the native string is
 					// released with SysFreeString.
